@@ -65,6 +65,103 @@ namespace Vintagestory.GameContent
         }
     }
 
+    /// Breeding: the tree "multiply" holds the cooldown (totalDaysCooldownUntil) and pregnancy. Past
+    /// the cooldown, with a mate of the required code nearby, the female becomes pregnant and gives
+    /// birth after the pregnancy days to young of generation + 1, born from reproduction.
+    public class EntityBehaviorMultiply : EntityBehavior
+    {
+        JsonObject config;
+        float accum;
+
+        public EntityBehaviorMultiply(Entity entity) : base(entity) { }
+        public override string PropertyName() => "multiply";
+
+        ITreeAttribute Tree => entity.WatchedAttributes.GetOrAddTreeAttribute("multiply");
+
+        public override void Initialize(EntityProperties properties, JsonObject attributes)
+        {
+            config = attributes;
+            if (entity.World.Side == EnumAppSide.Server && !Tree.HasAttribute("totalDaysCooldownUntil"))
+                Tree.SetDouble("totalDaysCooldownUntil", entity.World.Calendar.TotalDays + CooldownDays());
+        }
+
+        double CooldownDays()
+        {
+            double min = config["multiplyCooldownDaysMin"].AsDouble(6), max = config["multiplyCooldownDaysMax"].AsDouble(min);
+            return min + entity.World.Rand.NextDouble() * (max - min);
+        }
+
+        public override void OnGameTick(float deltaTime)
+        {
+            if (entity.World.Side != EnumAppSide.Server || !entity.Alive || (accum += deltaTime) < 3) return;
+            accum = 0;
+            string[] offspring = config["spawnEntityCodes"].AsObject<string[]>();
+            if (offspring == null || offspring.Length == 0) return;
+            double now = entity.World.Calendar.TotalDays;
+            ITreeAttribute tree = Tree;
+            if (!tree.GetBool("isPregnant"))
+            {
+                if (now < tree.GetDouble("totalDaysCooldownUntil")) return;
+                var mate = new AssetLocation(entity.Code.Domain, config["requiresNearbyEntityCode"].AsString(""));
+                float range = config["requiresNearbyEntityRange"].AsFloat(5);
+                if (entity.World.GetNearestEntity(entity.Pos.XYZ, range, range, e => e.Alive && mate.Equals(e.Code)) == null) return;
+                tree.SetBool("isPregnant", true);
+                tree.SetDouble("totalDaysPregnancyStart", now);
+            }
+            else if (now - tree.GetDouble("totalDaysPregnancyStart") >= config["pregnancyDays"].AsDouble(3))
+            {
+                tree.SetBool("isPregnant", false);
+                tree.SetDouble("totalDaysCooldownUntil", now + CooldownDays());
+                var type = entity.World.GetEntityType(new AssetLocation(entity.Code.Domain, offspring[entity.World.Rand.Next(offspring.Length)]));
+                Entity young = entity.World.ClassRegistry.CreateEntity(type);
+                young.Pos.SetFrom(entity.Pos);
+                young.Attributes.SetString("origin", "reproduction");
+                young.WatchedAttributes.SetInt("generation", entity.WatchedAttributes.GetInt("generation") + 1);
+                entity.World.SpawnEntity(young);
+            }
+            entity.WatchedAttributes.MarkPathDirty("multiply");
+        }
+    }
+
+    /// Growing up: the tree "grow" holds timeSpawned in hours. After hoursToGrow the young one
+    /// expires and its adult spawns in its place, marked wasFedToAdulthood, with birthTotalDays.
+    public class EntityBehaviorGrow : EntityBehavior
+    {
+        JsonObject config;
+        float accum;
+
+        public EntityBehaviorGrow(Entity entity) : base(entity) { }
+        public override string PropertyName() => "grow";
+
+        ITreeAttribute Tree => entity.WatchedAttributes.GetOrAddTreeAttribute("grow");
+
+        public override void Initialize(EntityProperties properties, JsonObject attributes)
+        {
+            config = attributes;
+            if (entity.World.Side == EnumAppSide.Server && !Tree.HasAttribute("timeSpawned"))
+                Tree.SetDouble("timeSpawned", entity.World.Calendar.TotalHours);
+        }
+
+        public override void OnGameTick(float deltaTime)
+        {
+            if (entity.World.Side != EnumAppSide.Server || !entity.Alive || (accum += deltaTime) < 3) return;
+            accum = 0;
+            if (entity.World.Calendar.TotalHours < Tree.GetDouble("timeSpawned") + config["hoursToGrow"].AsDouble(96)) return;
+
+            string[] codes = config["adultEntityCodes"].AsObject<string[]>() ?? new[] { config["adultEntityCode"].AsString() };
+            var type = entity.World.GetEntityType(new AssetLocation(entity.Code.Domain, codes[entity.World.Rand.Next(codes.Length)]));
+            if (type == null) return;
+            Entity adult = entity.World.ClassRegistry.CreateEntity(type);
+            adult.Pos.SetFrom(entity.Pos);
+            adult.Attributes.SetBool("wasFedToAdulthood", true);
+            adult.Attributes.SetString("origin", entity.Attributes.GetString("origin"));
+            adult.WatchedAttributes.SetDouble("birthTotalDays", entity.World.Calendar.TotalDays);
+            adult.WatchedAttributes.SetInt("generation", entity.WatchedAttributes.GetInt("generation"));
+            entity.Die(EnumDespawnReason.Expire);
+            entity.World.SpawnEntity(adult);
+        }
+    }
+
     /// Named states that last a while, such as fleeing after a hit.
     public class EntityBehaviorEmotionStates : EntityBehavior
     {
