@@ -113,6 +113,18 @@ namespace Vintagestory.Server
         public IWorldPlayerData WorldData { get; } = new PlayerData();
         public EntitySelection CurrentEntitySelection { get; set; }
 
+        /// What the server does when the player's client reports a click on an entity: an interact
+        /// goes to the entity's behaviours; an attack also hurts it with the held item's attack power.
+        public void Interact(Entity target, EnumInteractMode mode)
+        {
+            CurrentEntitySelection = new EntitySelection { Entity = target, Position = target.Pos.XYZ };
+            ItemSlot slot = Entity.RightHandItemSlot;
+            target.OnInteract(Entity, slot, target.Pos.XYZ, mode);
+            if (mode != EnumInteractMode.Attack) return;
+            float power = slot.Itemstack?.Collectible.Attributes?["attackpower"].AsFloat(1) ?? 0.5f;
+            target.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Player, SourceEntity = Entity, CauseEntity = Entity, Type = EnumDamageType.BluntAttack }, power);
+        }
+
         public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null)
         {
             Chat.Add(message);

@@ -29,7 +29,7 @@ namespace Vintagestory.Server
         }
 
         /// The folder that holds the stand-in game content.
-        public static string ContentRoot => Path.Combine(AppContext.BaseDirectory, "assets");
+        public static string ContentRoot => Path.Combine(AppContext.BaseDirectory, "gamecontent");
 
         void RegisterGameClasses()
         {

@@ -2,6 +2,7 @@
 // by position with their block entities, the calendar and climate, and the loaded entities.
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 
@@ -101,6 +102,8 @@ namespace Vintagestory.Server
         public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0) =>
             new() { Temperature = world.Temperature, Rainfall = world.Rainfall };
     }
+
+    public record SavedEntity(AssetLocation Code, long Id, SyncedTreeAttribute WatchedAttributes, SyncedTreeAttribute Attributes, EntityPos Pos);
 
     public class ServerWorld : IServerWorldAccessor, IClassRegistryAPI
     {
@@ -202,6 +205,33 @@ namespace Vintagestory.Server
 
         public void SpawnParticles(SimpleParticleProperties particles, IPlayer dualCallByPlayer = null) =>
             Logger.Debug("Particles at {0}", particles.MinPos);
+
+        /// Takes the entity out of the world as a chunk unload does, keeping what is saved of it.
+        public SavedEntity UnloadEntity(Entity entity)
+        {
+            entity.OnEntityDespawn(new EntityDespawnData { Reason = EnumDespawnReason.Unload });
+            LoadedEntities.Remove(entity.EntityId);
+            return new SavedEntity(entity.Code, entity.EntityId, (SyncedTreeAttribute)entity.WatchedAttributes.Clone(),
+                (SyncedTreeAttribute)entity.Attributes.Clone(), new EntityPos(entity.Pos.X, entity.Pos.Y, entity.Pos.Z));
+        }
+
+        /// Builds a saved entity again: Initialize, OnEntityLoaded, AfterInitialized(false).
+        public Entity LoadEntity(SavedEntity saved)
+        {
+            EntityProperties type = GetEntityType(saved.Code);
+            Entity entity = Registry.CreateEntity(type.Class);
+            entity.Properties = type;
+            entity.Code = type.Code;
+            entity.EntityId = saved.Id;
+            entity.WatchedAttributes = (SyncedTreeAttribute)saved.WatchedAttributes.Clone();
+            entity.Attributes = (SyncedTreeAttribute)saved.Attributes.Clone();
+            entity.Pos.SetFrom(saved.Pos);
+            LoadedEntities[entity.EntityId] = entity;
+            entity.Initialize(type, ServerApi, saved.Id, Registry.CreateEntityBehavior);
+            entity.OnEntityLoaded();
+            entity.AfterInitialized(false);
+            return entity;
+        }
 
         /// Runs every loaded entity's tick, then lets go of those despawned for a reason other than death.
         public void TickEntities(float dt)
