@@ -1,5 +1,6 @@
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
 using Vintagestory.Server;
 using Xunit;
 
@@ -49,6 +50,33 @@ public sealed class Harness : IDisposable
         World.SpawnEntity(entity);
         return entity;
     }
+
+    /// Sets a block at the given offset from the spawn column, dy 0 being the first layer above the soil.
+    public BlockPos Place(string code, int dx, int dy, int dz)
+    {
+        var pos = new BlockPos(512 + dx, World.SurfaceY + 1 + dy, 512 + dz);
+        World.BlockAccessor.SetBlock(code == null ? 0 : World.GetBlock(new AssetLocation(code)).Id, pos);
+        return pos;
+    }
+
+    /// A game day passes at once; the hourly welfare updates then catch it up within 5 seconds.
+    public void Day(int days = 1)
+    {
+        for (int i = 0; i < days; i++)
+        {
+            World.Calendar.Add(24);
+            Server.RunFor(5.5);
+        }
+    }
+
+    public ServerPlayer Join(ItemStack held = null)
+    {
+        ServerPlayer player = Server.Api.JoinPlayer("Ann", "en");
+        player.Entity.RightHandItemSlot.Itemstack = held;
+        return player;
+    }
+
+    public ItemStack Stack(string code, int size = 1) => new(World.GetItem(new AssetLocation(code)), size);
 
     public void Dispose()
     {

@@ -5,6 +5,7 @@ using System.Runtime.Loader;
 using Newtonsoft.Json;
 using Vintagestory.API;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
@@ -112,6 +113,32 @@ namespace Vintagestory.Server
         public void RunFor(double seconds)
         {
             for (long end = World.ElapsedMilliseconds + (long)(seconds * 1000); World.ElapsedMilliseconds < end;) Step();
+        }
+
+        /// What the server does while a player holds the use button with the held item aimed at an
+        /// entity: start, then a step each loop step until the item ends the use or the player lets
+        /// go after the given seconds, then stop. False when the item did not take the use.
+        public bool HeldUse(ServerPlayer player, Entity target, float seconds)
+        {
+            EntityAgent byEntity = player.Entity;
+            ItemSlot slot = byEntity.RightHandItemSlot;
+            var selection = new EntitySelection { Entity = target, Position = target.Pos.XYZ };
+            player.CurrentEntitySelection = selection;
+            EnumHandHandling handling = EnumHandHandling.NotHandled;
+            slot.Itemstack?.Collectible.OnHeldUseStart(slot, byEntity, null, selection, EnumHandInteract.HeldItemInteract, true, ref handling);
+            if (handling == EnumHandHandling.NotHandled) return false;
+
+            byEntity.Controls.HandUse = EnumHandInteract.HeldItemInteract;
+            float used = 0;
+            for (EnumHandInteract phase = EnumHandInteract.HeldItemInteract; phase != EnumHandInteract.None && used < seconds;)
+            {
+                Step();
+                used += StepMs / 1000f;
+                phase = slot.Itemstack?.Collectible.OnHeldUseStep(used, slot, byEntity, null, selection) ?? EnumHandInteract.None;
+            }
+            slot.Itemstack?.Collectible.OnHeldUseStop(used, slot, byEntity, null, selection, EnumHandInteract.HeldItemInteract);
+            byEntity.Controls.HandUse = EnumHandInteract.None;
+            return true;
         }
 
         public void Stop()
