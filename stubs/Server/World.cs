@@ -203,8 +203,14 @@ namespace Vintagestory.Server
         public void PlaySoundAt(AssetLocation sound, double x, double y, double z, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) =>
             Logger.Debug("Sound {0} at {1:0.0}, {2:0.0}, {3:0.0}", sound, x, y, z);
 
-        public void SpawnParticles(SimpleParticleProperties particles, IPlayer dualCallByPlayer = null) =>
+        /// Where particles were sent to the clients, kept for reading.
+        public readonly List<Vec3d> Particles = new();
+
+        public void SpawnParticles(SimpleParticleProperties particles, IPlayer dualCallByPlayer = null)
+        {
+            Particles.Add(new Vec3d(particles.MinPos.X, particles.MinPos.Y, particles.MinPos.Z));
             Logger.Debug("Particles at {0}", particles.MinPos);
+        }
 
         /// Takes the entity out of the world as a chunk unload does, keeping what is saved of it.
         public SavedEntity UnloadEntity(Entity entity)
