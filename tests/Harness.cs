@@ -51,6 +51,16 @@ public sealed class Harness : IDisposable
         return entity;
     }
 
+    /// A young one born to the mother where she stands.
+    public Entity SpawnBorn(string code, Entity mother)
+    {
+        Entity young = World.CreateEntity(World.GetEntityType(new AssetLocation(code)));
+        young.Pos.SetFrom(mother.Pos);
+        young.Attributes.SetString("origin", "reproduction");
+        World.SpawnEntity(young);
+        return young;
+    }
+
     /// Sets a block at the given offset from the spawn column, dy 0 being the first layer above the soil.
     public BlockPos Place(string code, int dx, int dy, int dz)
     {
