@@ -93,25 +93,40 @@ namespace Vintagestory.Server
         }
     }
 
-    public class ServerPlayer : IServerPlayer
+    /// A player of either side: name, entity, game mode and what it aims at.
+    public class Player : IPlayer
+    {
+        public Player(string name) { PlayerName = name; PlayerUID = name; }
+
+        public string PlayerUID { get; }
+        public string PlayerName { get; }
+        public EntityPlayer Entity { get; set; }
+        public IWorldPlayerData WorldData { get; } = new PlayerData();
+        public EntitySelection CurrentEntitySelection { get; set; }
+
+        class PlayerData : IWorldPlayerData
+        {
+            public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
+        }
+    }
+
+    public class ClientPlayer : Player, Vintagestory.API.Client.IClientPlayer
+    {
+        public ClientPlayer(string name) : base(name) { }
+    }
+
+    public class ServerPlayer : Player, IServerPlayer
     {
         public readonly List<string> Chat = new();
         readonly ServerAPI api;
 
-        public ServerPlayer(ServerAPI api, string name, string languageCode)
+        public ServerPlayer(ServerAPI api, string name, string languageCode) : base(name)
         {
             this.api = api;
-            PlayerName = name;
-            PlayerUID = name;
             LanguageCode = languageCode;
         }
 
-        public string PlayerUID { get; }
-        public string PlayerName { get; }
         public string LanguageCode { get; }
-        public EntityPlayer Entity { get; set; }
-        public IWorldPlayerData WorldData { get; } = new PlayerData();
-        public EntitySelection CurrentEntitySelection { get; set; }
 
         /// What the server does when the player's client reports a click on an entity: an interact
         /// goes to the entity's behaviours; an attack also hurts it with the held item's attack power.
@@ -129,11 +144,6 @@ namespace Vintagestory.Server
         {
             Chat.Add(message);
             api.Logger.Notification("Chat to {0}: {1}", PlayerName, message);
-        }
-
-        class PlayerData : IWorldPlayerData
-        {
-            public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
         }
     }
 
@@ -155,7 +165,7 @@ namespace Vintagestory.Server
             ServerEvents = new ServerEventAPI(this);
         }
 
-        public EnumAppSide Side => EnumAppSide.Server;
+        public virtual EnumAppSide Side => EnumAppSide.Server;
         public ILogger Logger { get; }
         public IServerWorldAccessor World => ServerWorld;
         IWorldAccessor ICoreAPI.World => ServerWorld;
@@ -190,9 +200,11 @@ namespace Vintagestory.Server
         /// Everything is loaded at once, so the callback runs right away.
         public void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null) => options?.OnLoaded?.Invoke();
 
-        public ServerPlayer JoinPlayer(string name, string languageCode)
+        public ServerPlayer JoinPlayer(string name, string languageCode) => (ServerPlayer)Join(new ServerPlayer(this, name, languageCode));
+
+        public Player Join(Player player)
         {
-            var player = new ServerPlayer(this, name, languageCode);
+            string name = player.PlayerName;
             var entity = (EntityPlayer)ServerWorld.CreateEntity(ServerWorld.GetEntityType(new AssetLocation("game:player")));
             entity.Player = player;
             player.Entity = entity;

@@ -22,10 +22,11 @@ namespace Vintagestory.Server
 
         public ServerWorld World => Api.ServerWorld;
 
-        public ServerMain(string dataPath, IEnumerable<string> modFolders, bool toConsole = true)
+        /// The stand-in client is the same program with a client API: its world is the client's.
+        public ServerMain(string dataPath, IEnumerable<string> modFolders, bool toConsole = true, EnumAppSide side = EnumAppSide.Server)
         {
             Logger.ToConsole = toConsole;
-            Api = new ServerAPI(dataPath, Logger);
+            Api = side == EnumAppSide.Client ? new ClientAPI(dataPath, Logger) : new ServerAPI(dataPath, Logger);
             this.modFolders = modFolders.ToList();
         }
 
@@ -82,7 +83,7 @@ namespace Vintagestory.Server
             RegisterGameClasses();
             var systems = new List<ModSystem> { new RoomRegistry { Mod = new Mod { Info = new ModInfo { ModID = "game" }, Logger = Logger } } };
             foreach (string folder in modFolders) systems.AddRange(LoadMod(folder));
-            Api.ModSystems.AddRange(systems.Where(s => s.ShouldLoad(EnumAppSide.Server)).OrderBy(s => s.ExecuteOrder()));
+            Api.ModSystems.AddRange(systems.Where(s => s.ShouldLoad(Api.Side)).OrderBy(s => s.ExecuteOrder()));
             foreach (ModSystem system in Api.ModSystems) Logger.Notification("Mod system {0} loaded", system.GetType().Name);
 
             foreach (ModSystem system in Api.ModSystems) system.Start(Api);
@@ -92,6 +93,13 @@ namespace Vintagestory.Server
             Api.AssetManager.LoadTypes();
 
             foreach (ModSystem system in Api.ModSystems) system.AssetsFinalize(Api);
+            if (Api is ClientAPI client)
+            {
+                client.BakeEntityTextures();
+                foreach (ModSystem system in Api.ModSystems) system.StartClientSide(client);
+                Logger.Notification("Client running");
+                return;
+            }
             foreach (ModSystem system in Api.ModSystems) system.StartServerSide(Api);
 
             Api.ServerEvents.EnterPhase(EnumServerRunPhase.GameReady);
@@ -118,7 +126,7 @@ namespace Vintagestory.Server
         /// What the server does while a player holds the use button with the held item aimed at an
         /// entity: start, then a step each loop step until the item ends the use or the player lets
         /// go after the given seconds, then stop. False when the item did not take the use.
-        public bool HeldUse(ServerPlayer player, Entity target, float seconds)
+        public bool HeldUse(Player player, Entity target, float seconds)
         {
             EntityAgent byEntity = player.Entity;
             ItemSlot slot = byEntity.RightHandItemSlot;

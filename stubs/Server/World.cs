@@ -112,7 +112,7 @@ namespace Vintagestory.Server
         public readonly GameCalendar GameCalendar = new();
         public readonly BlockAccessor Blocks;
         public readonly Dictionary<long, Entity> LoadedEntities = new();
-        public readonly List<ServerPlayer> Players = new();
+        public readonly List<Player> Players = new();
         readonly List<Block> blocksById = new();
         long nextEntityId = 1;
 
@@ -128,7 +128,7 @@ namespace Vintagestory.Server
             Blocks = new BlockAccessor(this);
         }
 
-        public EnumAppSide Side => EnumAppSide.Server;
+        public EnumAppSide Side => ServerApi.Side;
         public ICoreAPI Api => ServerApi;
         public ILogger Logger => ServerApi.Logger;
         public Random Rand { get; set; } = new(1);
@@ -172,6 +172,8 @@ namespace Vintagestory.Server
             entity.AfterInitialized(true);
             entity.OnEntitySpawn();
             ServerApi.ServerEvents.TriggerEntitySpawn(entity);
+            // The client renders it: its shape is built with the behaviours' texture source.
+            if (Side == EnumAppSide.Client) entity.TextureSource = entity.GetTextureSource();
         }
 
         public void SpawnItemEntity(ItemStack stack, Vec3d position)

@@ -227,8 +227,28 @@ namespace Vintagestory.API.Common.Entities
             if (reason == EnumDespawnReason.Death) AnimManager.StartAnimation("die");
         }
 
-        /// Asks for the shape to be built again, which asks the behaviours for the texture source.
-        public virtual void MarkShapeModified() => ShapeModifiedCount++;
+        /// The textures the client renders the entity with.
+        public ITexPositionSource TextureSource;
+
+        /// The first behaviour's texture source that takes over, else the entity's own textures.
+        public virtual ITexPositionSource GetTextureSource()
+        {
+            ITexPositionSource source = null;
+            foreach (var behavior in Behaviors)
+            {
+                EnumHandling handling = EnumHandling.PassThrough;
+                source = behavior.GetTextureSource(ref handling) ?? source;
+                if (handling == EnumHandling.PreventSubsequent) break;
+            }
+            return source ?? (Api as ICoreClientAPI)?.Tesselator.GetTextureSource(this);
+        }
+
+        /// Asks for the shape to be built again; on the client that asks for the texture source again.
+        public virtual void MarkShapeModified()
+        {
+            ShapeModifiedCount++;
+            if (World.Side == EnumAppSide.Client) TextureSource = GetTextureSource();
+        }
 
         public virtual string GetName() => Lang.Get(Code.Domain + ":item-creature-" + Code.Path);
     }
