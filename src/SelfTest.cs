@@ -522,8 +522,8 @@ namespace livestockwelfare
             // The trough result calls the task manager's private ShouldExecuteTask through
             // reflection; if that method is renamed, GetMethod returns null and the Invoke throws.
             sapi.Logger.Notification("[lwselftest] hand feed {0}: behavior {1}, wants {2}, accepts {3}, knew trough before {4}; {5} -> {6}; left {7}; trough task {8}",
-                code ?? "milk", handFeedBehavior, wants, accepts, status, orphanNursing.StatusText("en"),
-                knewTrough,
+                code ?? "milk", handFeedBehavior, wants, accepts, knewTrough, status,
+                orphanNursing.StatusText("en"),
                 code != null ? slot.StackSize + " grain" : ((BlockLiquidContainerBase)stack.Collectible).GetCurrentLitres(slot.Itemstack) + " L",
                 trough != null ? "allowed " + typeof(AiTaskManager)
                     .GetMethod("ShouldExecuteTask", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(orphan.GetBehavior<EntityBehaviorTaskAI>().TaskManager, new object[] { trough }) : "none");
