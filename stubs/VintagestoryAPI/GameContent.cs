@@ -463,7 +463,7 @@ namespace Vintagestory.GameContent
         public override bool ContinueExecute(float dt)
         {
             if (target == null || target.Inventory[0].Empty) return false;
-            if (!arrived) return pathTraverser.Active || !pathTraverser.Ready;
+            if (!arrived) return pathTraverser.Active;
             if (eatenFor == 0) entity.AnimManager.StartAnimation("eat");
             eatenFor += dt;
             if (eatenFor < eatSeconds) return true;
@@ -711,8 +711,8 @@ namespace Vintagestory.API.Common
             if (animMeta != null) entity.AnimManager.StartAnimation(animMeta);
         }
 
-        /// Nothing of this base task waits on a path search.
-        public virtual bool CanContinueExecute() => pathTraverser.Ready || !pathTraverser.Active;
+        /// False while the task's path search is still open.
+        public virtual bool CanContinueExecute() => pathTraverser.Ready;
 
         public virtual void FinishExecute(bool cancelled)
         {
