@@ -157,7 +157,6 @@ namespace Vintagestory.Server
             collectible.Attributes = Obj(json["attributes"]);
             collectible.NutritionProps = json["nutritionProps"]?.ToObject<FoodNutritionProperties>();
             if (json["tool"] != null) collectible.Tool = Enum.Parse<EnumTool>((string)json["tool"], true);
-            collectible.MaxStackSize = (int?)json["maxstacksize"] ?? 64;
         }
 
         CollectibleBehavior[] CollectibleBehaviors(CollectibleObject collectible, JToken list) =>

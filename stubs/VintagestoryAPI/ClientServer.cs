@@ -8,7 +8,6 @@ namespace Vintagestory.API.Client
 {
     public class TextureAtlasPosition
     {
-        public int atlasTextureId;
         public float x1, y1, x2, y2;
     }
 

@@ -31,7 +31,6 @@ namespace Vintagestory.API.Common
     {
         public AssetLocation BakedName;
         public BakedCompositeTexture[] BakedVariants;
-        public int TextureSubId;
     }
 
     public abstract class CollectibleObject
@@ -41,12 +40,10 @@ namespace Vintagestory.API.Common
         public JsonObject Attributes;
         public FoodNutritionProperties NutritionProps;
         public EnumTool? Tool;
-        public int MaxStackSize = 64;
         public CollectibleBehavior[] CollectibleBehaviors = Array.Empty<CollectibleBehavior>();
 
         public abstract EnumItemClass ItemClass { get; }
 
-        public string FirstCodePart() => Code.Path.Split('-')[0];
         public string LastCodePart(int posFromRight = 0)
         {
             string[] parts = Code.Path.Split('-');
@@ -219,10 +216,7 @@ namespace Vintagestory.API.Common
         public ItemStack(Item item, int stackSize = 1) : this((CollectibleObject)item, stackSize) { }
         public ItemStack(Block block, int stackSize = 1) : this((CollectibleObject)block, stackSize) { }
 
-        public Block Block => Collectible as Block;
-        public Item Item => Collectible as Item;
         public EnumItemClass Class => Collectible?.ItemClass ?? unresolvedClass;
-        public int Id => Collectible?.Id ?? 0;
 
         public ItemStack Clone() => new()
         {

@@ -207,7 +207,6 @@ namespace Vintagestory.API.Common
     public class BlockSelection
     {
         public BlockPos Position;
-        public BlockFacing Face;
     }
 
     public class EntitySelection

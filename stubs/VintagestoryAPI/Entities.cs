@@ -130,8 +130,6 @@ namespace Vintagestory.API.Common.Entities
             set => WatchedAttributes.SetInt("entityDead", value ? 0 : 1);
         }
 
-        public EnumAppSide Side => World.Side;
-
         /// Sets the entity up in a world and builds the side's behaviours from the type's list,
         /// in its order, each initialized with its JSON.
         public virtual void Initialize(EntityProperties properties, ICoreAPI api, long id, Func<Entity, string, EntityBehavior> createBehavior)
@@ -154,7 +152,6 @@ namespace Vintagestory.API.Common.Entities
         }
 
         public T GetBehavior<T>() where T : EntityBehavior => Behaviors.OfType<T>().FirstOrDefault();
-        public EntityBehavior GetBehavior(string name) => Behaviors.FirstOrDefault(b => b.PropertyName() == name);
         public bool HasBehavior<T>() where T : EntityBehavior => GetBehavior<T>() != null;
 
         public virtual void AfterInitialized(bool onFirstSpawn)
@@ -259,7 +256,6 @@ namespace Vintagestory.API.Common
     public class EntityControls
     {
         public bool ShiftKey;
-        public bool Sneak;
         public EnumHandInteract HandUse;
         public Vec3d WalkVector = new();
 
@@ -303,7 +299,6 @@ namespace Vintagestory.API.Common
         bool StartAnimation(AnimationMetaData animationMeta);
         void StopAnimation(string code);
         bool IsAnimationActive(params string[] codes);
-        IEnumerable<string> ActiveAnimations { get; }
     }
 
     /// Keeps the entity's running animation codes; the attachment points are those of its type's shape.
@@ -316,7 +311,6 @@ namespace Vintagestory.API.Common
 
         public IAnimator Animator => this;
         public event StartAnimationDelegate OnStartAnimation;
-        public IEnumerable<string> ActiveAnimations => active.Keys;
 
         public object GetAttachmentPointPose(string code) =>
             entity.Properties?.Client?.AttachmentPoints.FirstOrDefault(point => point == code);
