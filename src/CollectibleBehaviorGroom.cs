@@ -105,7 +105,7 @@ public class CollectibleBehaviorGroom : CollectibleBehavior
     public override void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandling handling)
     {
         var target = Target(entitySel);
-        if (target == null) return;
+        if (target == null || !byEntity.Controls.ShiftKey) return;
 
         handling = EnumHandling.PreventSubsequent;
 

@@ -127,6 +127,12 @@ public class HygieneTests
         h.Server.HeldUse(player, clean, 3);
         Assert.Equal(0, Filth(clean));
         Assert.Equal(2, player.Entity.RightHandItemSlot.StackSize);
+
+        // Letting go of shift before the end grooms nothing.
+        h.Server.Api.Event.RegisterCallback(_ => player.Entity.Controls.ShiftKey = false, 1950);
+        h.Server.HeldUse(player, ewe, 3);
+        Assert.Equal(0.1f, Filth(ewe), 3);
+        Assert.Equal(2, player.Entity.RightHandItemSlot.StackSize);
     }
 
     [Fact]
