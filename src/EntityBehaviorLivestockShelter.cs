@@ -153,6 +153,7 @@ public class EntityBehaviorLivestockShelter : EntityBehavior
         {
             //Feature off: clear leftover state.
             if (Stress > 0f) entity.WatchedAttributes.SetFloat(StressAttr, 0f);
+            if (Current != Conditions.None) entity.WatchedAttributes.SetInt(ConditionsAttr, 0);
             LivestockUtil.SetRegenBlocked(entity, "weather", false);
             return;
         }

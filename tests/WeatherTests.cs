@@ -48,6 +48,10 @@ public class WeatherTests
         Assert.Equal(8 * 0.06 * (1 - Math.Exp(-2)), Stress(ewe), 3);
         Assert.True(ewe.GetBehavior<EntityBehaviorLivestockHygiene>().IsHeldStill);
         Assert.Contains("Hot in the sun, No appetite (stress 42%)", ewe.GetInfoText());
+
+        livestockwelfareModSystem.Config.Weather.Enabled = false;
+        h.Server.RunFor(5.5);
+        Assert.Equal(0, Conditions(ewe));
     }
 
     [Fact]
