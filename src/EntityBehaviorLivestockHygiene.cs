@@ -696,15 +696,15 @@ namespace livestockwelfare
         }
 
         /// <summary>
-        /// A sick animal now and then stands still for a while. It keeps standing: lying down
-        /// is the collapse.
+        /// A sick animal now and then rests for a while in the rest pose: lying down is the
+        /// collapse.
         /// </summary>
         private void UpdateListless()
         {
             if (!IsSick || !entity.Alive || IsCollapsed || IsHeldStill) return;
 
             if (entity.World.Rand.NextDouble() < SickRestChance)
-                HoldStill(SickRestMinSeconds + (float)entity.World.Rand.NextDouble() * (SickRestMaxSeconds - SickRestMinSeconds));
+                HoldStill(SickRestMinSeconds + (float)entity.World.Rand.NextDouble() * (SickRestMaxSeconds - SickRestMinSeconds), RestAnimation);
         }
 
         private void FallSick()
