@@ -215,16 +215,17 @@ namespace livestockwelfare
                 {
                     sapi.Logger.Warning("[lwselftest] preview texture {0} not found", asset); continue;
                 }
-                var bmp = new BitmapExternal(a.Data, a.Data.Length, sapi.Logger);
+                using var bmp = new BitmapExternal(a.Data, a.Data.Length, sapi.Logger);
                 string name = System.IO.Path.GetFileNameWithoutExtension(asset);
                 // Writes four files per texture for dirt amounts 0 to 3; the sheep texture gives
                 // female-0.png through female-3.png.
                 for (int amount = 0; amount <= 3; amount++)
                 {
-                    // The decoded bitmap is reused for every amount, and each painted copy and its
-                    // encoded data are disposed at the end of the iteration.
+                    // The decoded bitmap is reused for every amount, and each painted copy, its image
+                    // and its encoded data are disposed at the end of the iteration.
                     using var painted = DirtTextures.PaintBitmap(bmp, amount);
-                    using var data = SkiaSharp.SKImage.FromBitmap(painted).Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+                    using var image = SkiaSharp.SKImage.FromBitmap(painted);
+                    using var data = image.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
                     System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, $"{name}-{amount}.png"), data.ToArray());
                 }
                 sapi.Logger.Notification("[lwselftest] exported dirt previews for {0}", name);
@@ -886,7 +887,7 @@ namespace livestockwelfare
             }
 
             // first watched animal, plus any male, baby or sick one
-            foreach (var e in watched.Where(e => e.Alive && (e == watched[0] || !e.Code.Path.Contains("female-") || e.Code.Path.Contains("baby") || e.WatchedAttributes.GetBool("lwSick"))).Take(4))
+            foreach (var e in watched.Where(e => e.Alive && (e == watched[0] || !e.Code.Path.EndsWith("-female") || e.Code.Path.Contains("baby") || e.WatchedAttributes.GetBool("lwSick"))).Take(4))
             {
                 var tree = e.WatchedAttributes;
                 double ageYears = sapi.World.Calendar.TotalDays - tree.GetDouble("lwBirthTotalDays");
