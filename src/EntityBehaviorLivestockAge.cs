@@ -178,10 +178,10 @@ public class EntityBehaviorLivestockAge : EntityBehavior
         double ageYears = age.Value / DaysPerYear;
         // With 12 days per year, an age of 120 days is 10 years, so an animal with a 10-year
         // lifespan dies here, provided CanKill allows that death cause.
-        if (config.DieOfOldAge && ageYears >= lifespan && LivestockUtil.CanKill("livestockwelfare:deathcause-oldage"))
+        if (config.DieOfOldAge && ageYears >= lifespan && LivestockUtil.CanKill(LivestockUtil.OldAgeDeathCause))
         {
             entity.World.Logger.Notification("[livestockwelfare] {0} #{1} died of old age — {2}", entity.Code, entity.EntityId, DebugState());
-            LivestockUtil.Kill(entity, "livestockwelfare:deathcause-oldage");
+            LivestockUtil.Kill(entity, LivestockUtil.OldAgeDeathCause);
             return;
         }
 

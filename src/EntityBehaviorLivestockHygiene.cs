@@ -30,7 +30,7 @@ namespace livestockwelfare
 
         /// <summary>
         /// Watched attribute keys; the client listener in Initialize watches FilthAttr, and the
-        /// "lwOrphan" key read by KeptClean is written elsewhere.
+        /// orphan key read by KeptClean is written by the nursing behavior.
         /// </summary>
         private const string FilthAttr = "lwFilth";
         private const string SickAttr = "lwSick";
@@ -274,7 +274,7 @@ namespace livestockwelfare
         public bool IsBaby => baby;
 
         /// <summary>True for a baby that is not an orphan: it is kept clean.</summary>
-        private bool KeptClean => baby && !entity.WatchedAttributes.GetBool("lwOrphan");
+        private bool KeptClean => baby && !entity.WatchedAttributes.GetBool(EntityBehaviorLivestockNursing.OrphanAttr);
 
         /// <summary>
         /// How dirty the animal is, from 0 clean to 1 filthy.
@@ -650,7 +650,7 @@ namespace livestockwelfare
             // Per-day damage is scaled by hours over 24, so a 6-hour step deals a quarter of
             // SickDamagePerDay.
             LivestockUtil.Harm(entity, health, settings.SickDamagePerDay * hours / MaxCatchUpHours,
-                "livestockwelfare:deathcause-disease", $"disease (filth {Filth:0.00})");
+                LivestockUtil.DiseaseDeathCause, $"disease (filth {Filth:0.00})");
             // Collapse happens once health drops to the configured fraction of max health, and
             // only if the hit did not kill.
             if (entity.Alive && !IsCollapsed && health.Health <= health.MaxHealth * settings.CollapseHealthFraction)

@@ -460,7 +460,7 @@ public class EntityBehaviorLivestockNursing : EntityBehavior
         if (health == null) return;
 
         // HarmPerDay 2 over 6 hours deals 0.5.
-        LivestockUtil.Harm(entity, health, settings.HarmPerDay * hours / 24, "livestockwelfare:deathcause-malnutrition", $"malnutrition (nourished {n:0.00})");
+        LivestockUtil.Harm(entity, health, settings.HarmPerDay * hours / 24, LivestockUtil.MalnutritionDeathCause, $"malnutrition (nourished {n:0.00})");
     }
 
     public string StatusText(string? langCode = null)

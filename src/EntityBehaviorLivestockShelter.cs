@@ -349,7 +349,7 @@ public class EntityBehaviorLivestockShelter : EntityBehavior
         // Damage is HarmPerDay times hours over 24. For example, HarmPerDay 2 over 3 hours deals
         // 0.25.
         LivestockUtil.Harm(entity, health, settings.HarmPerDay * hours / MaxCatchUpHours,
-            "livestockwelfare:deathcause-exposure", $"exposure (stress {stress:0.00})");
+            LivestockUtil.ExposureDeathCause, $"exposure (stress {stress:0.00})");
     }
 
     #region Petting

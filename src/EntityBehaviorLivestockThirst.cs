@@ -356,7 +356,7 @@ namespace livestockwelfare
         /// leave "waterportion".</summary>
         static bool IsDrinkableWaterPortion(AssetLocation code) =>
             code.Equals(WaterPortion) ||
-            (code.Domain == "hydrateordiedrate" &&
+            (code.Domain == HydrateOrDiedrate &&
              (code.Path.StartsWith("waterportion-fresh-") || code.Path.StartsWith("waterportion-boiled-")) &&
              code.Path.EndsWith("-clean"));
 
@@ -366,7 +366,7 @@ namespace livestockwelfare
             if (block.LiquidCode != "water") return false;
             // Water from other domains is always drinkable; hydrateordiedrate water only on its
             // fresh, clean well-water blocks.
-            return block.Code?.Domain != "hydrateordiedrate" || block.Code.Path.StartsWith("wellwater-fresh-clean-");
+            return block.Code?.Domain != HydrateOrDiedrate || block.Code.Path.StartsWith("wellwater-fresh-clean-");
         }
 
         static ItemSlot WaterSlot(BlockEntityLiquidContainer container)
@@ -389,7 +389,7 @@ namespace livestockwelfare
                 if (code == null) continue;
                 // Boiling and salt portions count as undrinkable in any domain.
                 if (code.Path is "boilingwaterportion" or "saltwaterportion") return true;
-                if (code.Domain == "hydrateordiedrate" && code.Path.StartsWith("waterportion-") &&
+                if (code.Domain == HydrateOrDiedrate && code.Path.StartsWith("waterportion-") &&
                     !IsDrinkableWaterPortion(code)) return true;
             }
             return false;
@@ -442,7 +442,7 @@ namespace livestockwelfare
             if (health == null) return;
             // Example: HarmPerDay 4 over 24 hours deals 4; over 6 hours deals 1.
             double damage = settings.HarmPerDay * hours / MaxCatchUpHours;
-            LivestockUtil.Harm(entity, health, damage, "livestockwelfare:deathcause-thirst", "thirst");
+            LivestockUtil.Harm(entity, health, damage, LivestockUtil.ThirstDeathCause, "thirst");
         }
 
         public string StatusText(string langCode = null)

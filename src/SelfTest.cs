@@ -397,7 +397,7 @@ namespace livestockwelfare
                 if (step == 2)
                 {
                     // kill the orphan's mother
-                    LivestockUtil.Kill(doomedEwe, "livestockwelfare:deathcause-disease");
+                    LivestockUtil.Kill(doomedEwe, LivestockUtil.DiseaseDeathCause);
                 }
 
                 // Thirst 0.9 plus an infection on a nursing ewe; later logs show the effect on her

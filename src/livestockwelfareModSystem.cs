@@ -101,20 +101,20 @@ namespace livestockwelfare
 			try
 			{
 				// A missing file makes LoadModConfig return null, so defaults are used.
-				LivestockWelfareConfig config = api.LoadModConfig<LivestockWelfareConfig>("livestockwelfare.json")
+				LivestockWelfareConfig config = api.LoadModConfig<LivestockWelfareConfig>(LivestockWelfareConfig.FileName)
 					?? new LivestockWelfareConfig();
 				// Values are sanitized before storing, so the file on disk holds the corrected
 				// values.
 				config.Sanitize();
 				// Writes the sanitized config back to the file.
-				api.StoreModConfig(config, "livestockwelfare.json");
+				api.StoreModConfig(config, LivestockWelfareConfig.FileName);
 				Config = config;
 			}
 			catch (Exception e)
 			{
 				// Any failure in loading, sanitizing or storing leaves Config set to a fresh
 				// default instance, never null.
-				Mod.Logger.Error("Could not read {0}, using defaults: {1}", "livestockwelfare.json", e.Message);
+				Mod.Logger.Error("Could not read {0}, using defaults: {1}", LivestockWelfareConfig.FileName, e.Message);
 				Config = new LivestockWelfareConfig();
 			}
 
