@@ -75,8 +75,8 @@ public class AiTaskLivestockSeekWater : AiTaskLivestockGoTo
         var target = thirst.FindDrinkTarget(settings.SeekWaterRadius, IsFailed);
         // Kept in a field because the later calls to TargetPoint, ArriveDistance, SpawnSplash and
         // DrinkFrom all depend on it.
-        container = target?.Item2;
-        return target?.Item1;
+        container = target?.Container;
+        return target?.Pos;
     }
 
     /// <summary>

@@ -221,11 +221,10 @@ public class EntityBehaviorLivestockAge : EntityBehavior
     /// Server state as one line, for the log.
     string DebugState()
     {
-        string ages = string.Format(
+        return string.Format(
             "age {0:0.00} y, lifespan {1:0.00} y, birth day {2:0.0}, now day {3:0.0}, {4} days/year",
             (AgeDays ?? -1) / DaysPerYear, entity.WatchedAttributes.GetDouble(LifespanAttr, 0),
             entity.WatchedAttributes.GetDouble(BirthAttr, 0), entity.World.Calendar.TotalDays, DaysPerYear);
-        return ages;
     }
 
     /// Age formatted "N years, M days" for display; tagging lives in InitAgeData.

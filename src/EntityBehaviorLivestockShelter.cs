@@ -295,10 +295,9 @@ public class EntityBehaviorLivestockShelter : EntityBehavior
         // UpdateStress clamps to.
         targetStress = Math.Min(1, stress);
 
-        var tree = entity.WatchedAttributes;
         // Written only when the flags change, so an unchanged state is not set again on every
         // check.
-        if (conditions != Current) tree.SetInt(ConditionsAttr, (int)conditions);
+        if (conditions != Current) entity.WatchedAttributes.SetInt(ConditionsAttr, (int)conditions);
     }
 
     /// <summary>

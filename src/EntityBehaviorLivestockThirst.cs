@@ -212,8 +212,7 @@ namespace livestockwelfare
 
             // A null container means natural water, which costs nothing.
             if (container == null) { SetThirst(0); return; } // Natural water: quench fully (for free).
-            var beContainer = (BlockEntityLiquidContainer)container;
-            ItemSlot slot = WaterSlot(beContainer);
+            ItemSlot slot = WaterSlot(container);
             if (slot == null) return;
 
             // Falls back to 100 items per litre when the portion has no containable props or a
@@ -232,7 +231,7 @@ namespace livestockwelfare
             // block updated.
             slot.TakeOut(taken);
             slot.MarkDirty();
-            beContainer.MarkDirty(true);
+            container.MarkDirty(true);
             SetThirst(thirst * (1 - (double)taken / drink));
         }
 

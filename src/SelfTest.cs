@@ -405,7 +405,7 @@ namespace livestockwelfare
                 if (step == 3 && nursingEwe.Alive)
                 {
                     // make the nursing ewe thirsty and infected
-                    (nursingEwe.WatchedAttributes).SetFloat("lwThirst", 0.9f);
+                    nursingEwe.WatchedAttributes.SetFloat("lwThirst", 0.9f);
                     nursingEwe.GetBehavior<EntityBehaviorLivestockHygiene>()?.Infect();
                 }
 
@@ -856,8 +856,8 @@ namespace livestockwelfare
                 {
                     sapi.Logger.Notification("[lwselftest]   weather {0}: {1}°C rain {2:0.00} -> {3}; thirst {4:0.00}, water: {5}",
                         where,
-                        climate == null ? (float?)null : climate.Temperature,
-                        climate == null ? (float?)null : climate.Rainfall,
+                        climate?.Temperature,
+                        climate?.Rainfall,
                         shelter.StatusText("en"),
                         e.GetBehavior<EntityBehaviorLivestockThirst>()?.Thirst,
                         e.GetBehavior<EntityBehaviorLivestockThirst>()?.WaterSourceText("en"));
