@@ -44,7 +44,7 @@ public class CollectibleBehaviorGroom : CollectibleBehavior
     /// Each start and each server step asks the animal to hold still for this long, so the request
     /// is renewed for as long as grooming goes on.
     /// </summary>
-    private const float LieDownSeconds = 8;
+    private const float HoldStillSeconds = 8;
 
     /// <summary>
     /// Built on first use and reused; only its position changes per call.
@@ -75,7 +75,7 @@ public class CollectibleBehaviorGroom : CollectibleBehavior
 
         if (byEntity.World.Side == EnumAppSide.Server)
         {
-            Target(entitySel).HoldStill(LieDownSeconds, "sit");
+            Target(entitySel).HoldStill(HoldStillSeconds, "sit");
         }
     }
 
@@ -94,7 +94,7 @@ public class CollectibleBehaviorGroom : CollectibleBehavior
         }
         else
         {
-            target.HoldStill(LieDownSeconds, "sit");
+            target.HoldStill(HoldStillSeconds, "sit");
         }
 
         // Keeps the hold going until groomSeconds have passed; with 2 seconds the step returns

@@ -290,8 +290,8 @@ namespace livestockwelfare
         private void UpdateSelfCleaning()
         {
             // With no config, no species counts as self-cleaning.
-            string[] species = livestockwelfareModSystem.Config?.Hygiene.SelfCleaningSpecies;
-            bool self = species is not null && Array.IndexOf(species, this.species) >= 0;
+            string[] selfCleaningSpecies = livestockwelfareModSystem.Config?.Hygiene.SelfCleaningSpecies;
+            bool self = selfCleaningSpecies is not null && Array.IndexOf(selfCleaningSpecies, species) >= 0;
             // Writes only on change, so an unchanged flag marks nothing for sync.
             if (self != SelfCleaning) entity.WatchedAttributes.SetBool(SelfCleaningAttr, self);
         }
@@ -506,9 +506,9 @@ namespace livestockwelfare
 
             // Dropped item entities within the radius horizontally and 1.5 vertically add rot by
             // stack size.
-            foreach (Entity area in entity.World.GetEntitiesAround(entity.Pos.XYZ, radius, 1.5f, (Entity e) => e is EntityItem))
+            foreach (Entity dropped in entity.World.GetEntitiesAround(entity.Pos.XYZ, radius, 1.5f, (Entity e) => e is EntityItem))
             {
-                ItemStack stack = ((EntityItem)area).Itemstack;
+                ItemStack stack = ((EntityItem)dropped).Itemstack;
                 if (IsRot(stack)) rotItems += stack.StackSize;
             }
 

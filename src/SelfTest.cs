@@ -277,12 +277,12 @@ namespace livestockwelfare
             this.spawn = spawn;
 
             // AI task check: were the mod's tasks added?
-            var thirstTasks = watched[0].GetBehavior<EntityBehaviorTaskAI>()?.TaskManager.AllTasks;
+            var tasks = watched[0].GetBehavior<EntityBehaviorTaskAI>()?.TaskManager.AllTasks;
             // Checks only watched[0], the first ewe; the other animals are assumed to have the
             // same task list.
             sapi.Logger.Notification("[lwselftest] AI tasks: seek water {0}, seek shelter {1}",
-                thirstTasks != null && thirstTasks.Any(t => t is AiTaskLivestockSeekWater) ? "added" : "MISSING",
-                thirstTasks != null && thirstTasks.Any(t => t is AiTaskLivestockSeekShelter) ? "added" : "MISSING");
+                tasks != null && tasks.Any(t => t is AiTaskLivestockSeekWater) ? "added" : "MISSING",
+                tasks != null && tasks.Any(t => t is AiTaskLivestockSeekShelter) ? "added" : "MISSING");
 
             // a water barrel a few blocks west of the flock
             PlaceWaterBarrel(spawn.AddCopy(0, 0, 0).Set(spawn.X - BarrelDistance, y, spawn.Z), 50);
@@ -443,18 +443,17 @@ namespace livestockwelfare
         {
             // The orphan is not in watched; the first living adult feeds her, and the cast gives
             // null if that entity is not an EntityAgent.
-            var mother = watched.First(e => e.Alive && e != orphan && e.Code.Path.Contains("adult")) as EntityAgent;
+            var feeder = watched.First(e => e.Alive && e != orphan && e.Code.Path.Contains("adult")) as EntityAgent;
             // Shift is held for the whole use and released at the end together with the hand use.
-            mother.Controls.ShiftKey = true;
-            var stack = new DummySlot(new ItemStack(sapi.World.GetItem(new AssetLocation("game:vegetable-carrot")), 5));
+            feeder.Controls.ShiftKey = true;
+            var slot = new DummySlot(new ItemStack(sapi.World.GetItem(new AssetLocation("game:vegetable-carrot")), 5));
             var es = new EntitySelection { Entity = orphan, Position = orphan.Pos.XYZ };
-            // Despite its name, this is the orphan's nursing behavior; its Nourished value is
-            // compared before and after.
-            var motherNursing = orphan.GetBehavior<EntityBehaviorLivestockNursing>();
-            float nourishedBefore = motherNursing.Nourished;
+            // The orphan's Nourished value is compared before and after.
+            var orphanNursing = orphan.GetBehavior<EntityBehaviorLivestockNursing>();
+            float nourishedBefore = orphanNursing.Nourished;
 
             EnumHandHandling handling = EnumHandHandling.NotHandled;
-            stack.Itemstack.Collectible.OnHeldUseStart(stack, mother, null, es, EnumHandInteract.HeldItemInteract, true, ref handling);
+            slot.Itemstack.Collectible.OnHeldUseStart(slot, feeder, null, es, EnumHandInteract.HeldItemInteract, true, ref handling);
             var steps = new System.Text.StringBuilder();
             float sec = 0;
             // If the carrot's start does not handle the use, phase starts as None and the loop
@@ -465,18 +464,18 @@ namespace livestockwelfare
             while (phase != EnumHandInteract.None && sec < 3f)
             {
                 sec += 0.1f;
-                mother.Controls.HandUse = phase;
-                phase = stack.Itemstack.Collectible.OnHeldUseStep(sec, stack, mother, null, es);
+                feeder.Controls.HandUse = phase;
+                phase = slot.Itemstack.Collectible.OnHeldUseStep(sec, slot, feeder, null, es);
                 steps.Append($"{sec:0.0}:{phase} ");
             }
             // The ?. covers a stack emptied during the use.
-            stack.Itemstack?.Collectible.OnHeldUseStop(sec, stack, mother, null, es, EnumHandInteract.HeldItemInteract);
+            slot.Itemstack?.Collectible.OnHeldUseStop(sec, slot, feeder, null, es, EnumHandInteract.HeldItemInteract);
 
             sapi.Logger.Notification("[lwselftest] held carrot feed: start {0}, steps {1}, nourished {2:0.00} -> {3:0.00}, carrots left {4}",
-                handling, steps, nourishedBefore, motherNursing.Nourished, stack.StackSize);
+                handling, steps, nourishedBefore, orphanNursing.Nourished, slot.StackSize);
 
-            mother.Controls.ShiftKey = false;
-            mother.Controls.HandUse = EnumHandInteract.None;
+            feeder.Controls.ShiftKey = false;
+            feeder.Controls.HandUse = EnumHandInteract.None;
         }
 
         /// <summary>
@@ -535,18 +534,18 @@ namespace livestockwelfare
         {
             // Picks the first living adult of the open-air flock, leaving out the hut sheep; with
             // none alive the probe is skipped.
-            var flock = watched.FirstOrDefault(e => e.Alive && e != hutSheep && e.Code.Path.Contains("adult"));
-            if (flock == null) return;
+            var flockSheep = watched.FirstOrDefault(e => e.Alive && e != hutSheep && e.Code.Path.Contains("adult"));
+            if (flockSheep == null) return;
 
-            var shelter = flock.GetBehavior<EntityBehaviorLivestockShelter>();
-            var hygiene = flock.GetBehavior<EntityBehaviorLivestockHygiene>();
+            var shelter = flockSheep.GetBehavior<EntityBehaviorLivestockShelter>();
+            var hygiene = flockSheep.GetBehavior<EntityBehaviorLivestockHygiene>();
             // The weather attributes are written directly instead of waiting for real weather; the
             // private shelter update below then reads them.
-            flock.WatchedAttributes.SetInt("lwWeatherConditions", 328);
-            flock.WatchedAttributes.SetFloat("lwWeatherStress", 0.5f);
+            flockSheep.WatchedAttributes.SetInt("lwWeatherConditions", 328);
+            flockSheep.WatchedAttributes.SetFloat("lwWeatherStress", 0.5f);
 
             // is the trough task still allowed?
-            var manager = flock.GetBehavior<EntityBehaviorTaskAI>().TaskManager;
+            var manager = flockSheep.GetBehavior<EntityBehaviorTaskAI>().TaskManager;
             var troughTask = manager.AllTasks.FirstOrDefault(t => t is AiTaskSeekFoodAndEat);
             // Reads whether the trough task may still start under this heat, through the same
             // private ShouldExecuteTask.
